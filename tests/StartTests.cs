@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Threading;
 using Xunit;
 
 namespace Zensaren.Desktop.Tests {
@@ -17,6 +19,38 @@ namespace Zensaren.Desktop.Tests {
         Assert.Equal(3, p.ExitCode);
       }
       Assert.Contains("letters outside the English alphabet", File.ReadAllText(Path.Combine(home, "logs", "launcher.log")));
+    }
+
+    [Fact]
+    public void StartsTheServicesAndQuitStopsThem() {
+      var z = new Zensaren().Start("--headless");
+      string url = z.Ready();
+      Assert.Contains("<h1>Zensaren</h1>", new WebClient().DownloadString(url));
+      Assert.True(Zensaren.Listening(z.Setting("ws_port")));
+      Assert.Equal("2", z.Sql("SELECT COUNT(*) FROM migrations"));
+      for (int i = 0; i < 100 && !File.Exists(Path.Combine(z.Home, "logs", "cron.log")); i++) Thread.Sleep(100);
+      Assert.Contains("cron ran", File.ReadAllText(Path.Combine(z.Home, "logs", "cron.log")));
+
+      Assert.Equal(0, z.Quit());
+      foreach (string port in new[] { "web_port", "ws_port", "db_port" }) Assert.False(Zensaren.Listening(z.Setting(port)), port);
+      Assert.Contains("Shutdown complete", File.ReadAllText(Path.Combine(z.Home, "logs", "mariadb.err")));
+      // The lock is released.
+      new FileStream(Path.Combine(z.Home, "zensaren.lock"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+    }
+
+    [Fact]
+    public void DataMadeByANewerVersionIsRefused() {
+      var z = new Zensaren().Start("--headless");
+      z.Ready();
+      z.Sql("INSERT INTO migrations (name) VALUES ('2099_01_01_from_a_newer_version')");
+      z.Quit();
+      File.Delete(Path.Combine(z.Home, "logs", "launcher-ready.txt"));
+
+      z.Start("--headless");
+      Assert.Equal(1, z.Exited());
+      Assert.Contains("was made by a newer Zensaren", z.Log());
+      Assert.False(File.Exists(Path.Combine(z.Home, "logs", "launcher-ready.txt")));
+      Assert.False(Zensaren.Listening(z.Setting("db_port")));
     }
   }
 }
