@@ -2,10 +2,12 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 
@@ -40,18 +42,55 @@ namespace Zensaren.Desktop.Tests {
       return (int)typeof(Launcher).Assembly.EntryPoint.Invoke(null, new object[] { args });
     }
 
-    public Zensaren Start(params string[] args) {
+    // Starts as Program.Main does once the data folder is free: a Launcher made on the UI thread, then Run.
+    public Zensaren Start(params string[] args) { return Begin(() => { Launcher = new Launcher(args); }, () => Launcher.Run()); }
+
+    // Starts through Program.Main itself, which holds the single-instance mutex.
+    public Zensaren StartProgram(params string[] args) { return Begin(() => { }, () => Main(args)); }
+
+    Zensaren Begin(Action make, Func<int> run) {
       Environment.SetEnvironmentVariable("ZENSAREN_HOME", Home);
       File.Delete(StubLog);
       var made = new ManualResetEvent(false);
       ended.Reset();
       runs.Add(() => {
         SynchronizationContext.SetSynchronizationContext(null);
-        try { Launcher = new Launcher(args); } finally { made.Set(); }
-        try { exitCode = Launcher.Run(); } finally { ended.Set(); }
+        try { make(); } finally { made.Set(); }
+        try { exitCode = run(); } finally { Settle(); ended.Set(); }
       });
       made.WaitOne();
       return this;
+    }
+
+    // In one process under Mono, what a run leaves would reach the next one: the single-instance mutex stays
+    // while its thread owns it, and a copy that did not quit by the quit event still waits on it. The mutex
+    // is released, and the event set once and taken back, so that no earlier copy answers the next --quit.
+    static void Settle() {
+      Mutex running;
+      if (Mutex.TryOpenExisting(@"Local\ZensarenDesktop", out running)) using (running) try { running.ReleaseMutex(); } catch { }
+      EventWaitHandle quit;
+      if (EventWaitHandle.TryOpenExisting(@"Local\ZensarenDesktopQuit", out quit)) using (quit) { quit.Set(); Thread.Sleep(200); quit.WaitOne(0); }
+    }
+
+    // Clicks the tray menu item of that text on the UI thread, as a user does.
+    public void Click(string text) {
+      OnUi(() => ((NotifyIcon)Field("tray")).ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == text).PerformClick());
+    }
+
+    public void OnUi(Action action) { ((SynchronizationContext)Field("ui")).Send(delegate { action(); }, null); }
+
+    public object Field(string name) {
+      return typeof(Launcher).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Launcher);
+    }
+
+    // Line n (from 1) of what the Edge and Explorer stand-ins were asked to open, once it is there.
+    public static string Opened(int n) {
+      for (int i = 0; i < 100; i++) {
+        string[] lines = File.Exists(StubLog) ? File.ReadAllLines(StubLog) : new string[0];
+        if (lines.Length >= n) return lines[n - 1];
+        Thread.Sleep(100);
+      }
+      return "(nothing opened)";
     }
 
     // The URL of launcher-ready.txt, once the start has written it.
