@@ -109,6 +109,20 @@ namespace Zensaren.Desktop.Tests {
 
     public int Exited() { Assert.True(ended.WaitOne(120000)); return exitCode; }
 
+    // Waits up to a minute for the condition; answers whether it came true.
+    public static bool Until(Func<bool> done) {
+      for (int i = 0; i < 300; i++) { if (done()) return true; Thread.Sleep(200); }
+      return false;
+    }
+
+    // Runs a command of the web app's utilities on this data folder, as the app does; answers its output.
+    public string Utility(params string[] args) {
+      var info = new ProcessStartInfo("php", string.Join(" ", args.Select(a => "\"" + a + "\""))) {
+        UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app", "utilities") };
+      info.EnvironmentVariables["ZENSAREN_HOME"] = Home;
+      using (var p = Process.Start(info)) { string output = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return output; }
+    }
+
     public string Log() { try { return File.ReadAllText(Path.Combine(Home, "logs", "launcher.log")); } catch { return ""; } }
 
     public string Setting(string key) {

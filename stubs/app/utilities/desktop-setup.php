@@ -73,11 +73,39 @@ function migrate() {
   answer(['migrated' => count(MIGRATIONS) - count($done)]);
 }
 
+// Writes a zip of the app's database (each table's definition and rows, as JSON) into --to, made when missing.
+function backup() {
+  $to = option('to');
+  if (!$to) throw new Exception('backup needs --to=DIR');
+  if (!is_dir($to) && !mkdir($to, 0777, true)) throw new Exception("cannot make $to");
+  $db = db();
+  $tables = [];
+  foreach ($db->query('SHOW TABLES')->fetch_all() as [$table])
+    $tables[$table] = ['create' => $db->query("SHOW CREATE TABLE `$table`")->fetch_row()[1],
+      'rows' => $db->query("SELECT * FROM `$table`")->fetch_all()];
+  $file = "$to/zensaren-backup-" . date('Y-m-d-His') . '.zip';
+  $zip = new ZipArchive();
+  if ($zip->open($file, ZipArchive::CREATE | ZipArchive::OVERWRITE) !== true
+    || !$zip->addFromString('database.json', json_encode($tables)) || !$zip->close()) throw new Exception("cannot write $file");
+  answer(['file' => $file]);
+}
+
+// Takes the restore request that the app's Backups page writes: answers its file, and removes it.
+function take_restore() {
+  $request = home() . '/conf/restore-request.json';
+  if (!is_file($request)) return;
+  $file = json_decode(file_get_contents($request), true)['file'] ?? '';
+  unlink($request);
+  if ($file !== '') answer(['file' => $file]);
+}
+
 try {
   switch ($argv[1] ?? '') {
     case 'prepare': prepare(); break;
     case 'install': install(); break;
     case 'migrate': migrate(); break;
+    case 'backup': backup(); break;
+    case 'take-restore': take_restore(); break;
     case 'open': answer(['url' => 'http://127.0.0.1:' . settings()['web_port'] . '/']); break;
     default: throw new Exception('unknown command: ' . ($argv[1] ?? ''));
   }
