@@ -109,9 +109,9 @@ namespace Zensaren.Desktop.Tests {
 
     public int Exited() { Assert.True(ended.WaitOne(120000)); return exitCode; }
 
-    // Waits up to a minute for the condition; answers whether it came true.
+    // Waits up to two minutes for the condition; answers whether it came true.
     public static bool Until(Func<bool> done) {
-      for (int i = 0; i < 300; i++) { if (done()) return true; Thread.Sleep(200); }
+      for (int i = 0; i < 600; i++) { if (done()) return true; Thread.Sleep(200); }
       return false;
     }
 

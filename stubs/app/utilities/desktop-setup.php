@@ -99,6 +99,17 @@ function take_restore() {
   if ($file !== '') answer(['file' => $file]);
 }
 
+// Answers whether the update feed that ZENSAREN_UPDATE_FEED names (a URL or a file of JSON with version, url
+// and sha256) offers a version newer than version.log; with no feed set, there is no update.
+function check_update() {
+  $feed = getenv('ZENSAREN_UPDATE_FEED');
+  if (!$feed) { answer(['update' => 0]); return; }
+  $offer = json_decode((string)file_get_contents($feed), true);
+  if (!isset($offer['version'], $offer['url'], $offer['sha256'])) throw new Exception("the update feed $feed cannot be read");
+  if (!version_compare($offer['version'], trim(file_get_contents(dirname(__DIR__) . '/version.log')), '>')) { answer(['update' => 0]); return; }
+  answer(['update' => 1, 'version' => $offer['version'], 'url' => $offer['url'], 'sha256' => $offer['sha256']]);
+}
+
 try {
   switch ($argv[1] ?? '') {
     case 'prepare': prepare(); break;
@@ -106,6 +117,7 @@ try {
     case 'migrate': migrate(); break;
     case 'backup': backup(); break;
     case 'take-restore': take_restore(); break;
+    case 'check-update': check_update(); break;
     case 'open': answer(['url' => 'http://127.0.0.1:' . settings()['web_port'] . '/']); break;
     default: throw new Exception('unknown command: ' . ($argv[1] ?? ''));
   }
