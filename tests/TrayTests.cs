@@ -45,7 +45,7 @@ namespace Zensaren.Desktop.Tests {
 
     static bool Checked(Zensaren z) {
       bool on = false;
-      z.OnUi(() => { foreach (ToolStripItem i in ((NotifyIcon)z.Field("tray")).ContextMenuStrip.Items) if (i.Text == "Start with Windows") on = ((ToolStripMenuItem)i).Checked; });
+      z.OnUi(() => on = ((ToolStripMenuItem)z.Item("Start with Windows")).Checked);
       return on;
     }
 

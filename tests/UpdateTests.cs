@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Windows.Forms;
 using Xunit;
 
 namespace Zensaren.Desktop.Tests {
@@ -63,7 +62,7 @@ namespace Zensaren.Desktop.Tests {
       server.Feed(null, null);
       Assert.Equal(File.ReadAllBytes(Path.Combine(server.Dir, "ZensarenSetup.exe")), File.ReadAllBytes(file));
       string first = null;
-      z.OnUi(() => first = ((NotifyIcon)z.Field("tray")).ContextMenuStrip.Items[0].Text);
+      z.OnUi(() => first = z.Items()[0].Text);
       Assert.Equal("Restart and update to 2.5.0", first);
       Assert.Contains("Zensaren 2.5.0 is ready.", z.Log());
 

@@ -74,8 +74,13 @@ namespace Zensaren.Desktop.Tests {
 
     // Clicks the tray menu item of that text on the UI thread, as a user does.
     public void Click(string text) {
-      OnUi(() => ((NotifyIcon)Field("tray")).ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == text).PerformClick());
+      OnUi(() => Item(text).PerformClick());
     }
+
+    // The tray menu's items, read on the UI thread.
+    public ToolStripItemCollection Items() { return ((NotifyIcon)Field("tray")).ContextMenuStrip.Items; }
+
+    public ToolStripItem Item(string text) { return Items().Cast<ToolStripItem>().First(i => i.Text == text); }
 
     public void OnUi(Action action) { ((SynchronizationContext)Field("ui")).Send(delegate { action(); }, null); }
 

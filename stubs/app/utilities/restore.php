@@ -12,8 +12,9 @@ try {
   foreach ($db->query('SHOW TABLES')->fetch_all() as [$table]) $db->query("DROP TABLE `$table`");
   foreach ($tables as $table => $data) {
     $db->query($data['create']);
+    $insert = null;
     foreach ($data['rows'] as $row) {
-      $insert = $db->prepare("INSERT INTO `$table` VALUES (" . implode(', ', array_fill(0, count($row), '?')) . ')');
+      $insert = $insert ?: $db->prepare("INSERT INTO `$table` VALUES (" . implode(', ', array_fill(0, count($row), '?')) . ')');
       $insert->bind_param(str_repeat('s', count($row)), ...$row);
       $insert->execute();
     }
