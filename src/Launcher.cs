@@ -693,9 +693,12 @@ namespace Zensaren.Desktop {
 
     int RunAndWait(string file, string arguments, string workingDir, int timeout) {
       using (var p = Process.Start(Info(file, arguments, workingDir))) {
-        string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+        // Both streams are read on their own threads, so a full pipe cannot hold the tool and the
+        // timed wait applies.
+        var output = p.StandardOutput.ReadToEndAsync();
+        var error = p.StandardError.ReadToEndAsync();
         if (!p.WaitForExit(timeout)) { try { p.Kill(); } catch { } return -1; }
-        if (p.ExitCode != 0) Log(Path.GetFileName(file) + " said: " + output);
+        if (p.ExitCode != 0) Log(Path.GetFileName(file) + " said: " + output.Result + error.Result);
         return p.ExitCode;
       }
     }

@@ -39,6 +39,16 @@ namespace Zensaren.Desktop.Tests {
     }
 
     [Fact]
+    public void QuitEndsADatabaseThatNoLongerAnswers() {
+      var z = new Zensaren().Start("--headless");
+      z.Ready();
+      Process.Start("kill", "-STOP " + ((Process)z.Field("mysqld")).Id).WaitForExit();
+      // The shutdown tool waits on the frozen server: after its 20 s and the server's 30 s it is ended.
+      Assert.Equal(0, z.Quit());
+      Assert.False(Zensaren.Listening(z.Setting("db_port")));
+    }
+
+    [Fact]
     public void DataMadeByANewerVersionIsRefused() {
       var z = new Zensaren().Start("--headless");
       z.Ready();
