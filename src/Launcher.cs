@@ -175,10 +175,10 @@ namespace Zensaren.Desktop {
       tray.ContextMenuStrip = Menu();
       tray.DoubleClick += delegate { OpenApp(); };
       // Another process can ask this one to quit by signalling this event.
-      var reopen = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\ZensarenDesktopQuit");
+      var quit = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\ZensarenDesktopQuit");
       // The wait fires once (last argument true) and never times out (-1); Quit is posted to the
       // UI thread because the callback runs on a pool thread.
-      ThreadPool.RegisterWaitForSingleObject(reopen, delegate { Ui(Quit); }, null, -1, true);
+      ThreadPool.RegisterWaitForSingleObject(quit, delegate { Ui(Quit); }, null, -1, true);
 
       // Start runs off the UI thread so the splash and tray keep painting while the services come
       // up, which can take half a minute or more.
@@ -283,19 +283,19 @@ namespace Zensaren.Desktop {
     // Opened while already running: the window is shown again, with the
     // Import page for a file given on the command line.
     public void OpenRunning() {
-      var url = PhpRun(Path.Combine(appDir, "utilities"),
+      var r = PhpRun(Path.Combine(appDir, "utilities"),
         Path.Combine(appDir, "utilities", "desktop-setup.php"), "open");
-      string u = Value(url.Item2, "url");
+      string url = Value(r.Item2, "url");
       // Nothing is shown when no URL comes back.
-      if (u != "") ShowWindow(WithPage(u, ImportPage(openFile)));
+      if (url != "") ShowWindow(WithPage(url, ImportPage(openFile)));
     }
 
     void OpenApp(string then = "") {
-      var url = PhpRun(Path.Combine(appDir, "utilities"),
+      var r = PhpRun(Path.Combine(appDir, "utilities"),
         Path.Combine(appDir, "utilities", "desktop-setup.php"), "open");
-      string u = Value(url.Item2, "url");
-      if (u == "") { Fail(T("Zensaren could not open its window: ", "Zensaren не можа да отвори прозореца си: ") + Value(url.Item2, "error")); return; }
-      ShowWindow(WithPage(u, then));
+      string url = Value(r.Item2, "url");
+      if (url == "") { Fail(T("Zensaren could not open its window: ", "Zensaren не можа да отвори прозореца си: ") + Value(r.Item2, "error")); return; }
+      ShowWindow(WithPage(url, then));
     }
 
     static string WithPage(string url, string then) {
