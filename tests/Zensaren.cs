@@ -14,7 +14,7 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Zensaren.Desktop.Tests {
-  // Runs Zensaren in this test process on the stand-ins (see PLAN: named handles hold only within one
+  // Runs Zensaren in this test process on the stand-ins (under Mono, named handles hold only within one
   // process), the Launcher made on the thread that then runs it, each with a data folder of its own.
   sealed class Zensaren {
     public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
